@@ -111,7 +111,7 @@ namespace myarghelper
 			}
 			else if (Regex.IsMatch(arguments, "^\\\"\\.\\\\"))
 			{
-				arguments = Regex.Replace(arguments, "^\\\"\\.(.*)$", "\\\"" + currentdir + "$1");
+				arguments = Regex.Replace(arguments, "^\\\"\\.(.*)$", "\"" + currentdir + "$1");
 			}
 			//---<?path><?CurDir>end--
 

@@ -77,12 +77,14 @@ public class LauncherTests : IDisposable
 		return text.ReplaceLineEndings("\n");
 	}
 
-	[Fact]
-	public void PassesArgumentsOnWithEmptySecondLine()
+	[Theory]
+	[InlineData(".\\in", "in")]
+	[InlineData(".\\in a", "\\in a")] // holds a space, so the command line quotes it, and Mono keeps a quoted \
+	public void PassesArgumentsOnWithEmptySecondLine(string first, string resolved)
 	{
 		Ahp("# comment\n.\\prog\n# comment\n\n");
 		// A leading .\ takes the current folder; Mono's split of the built line drops the backslash after it.
-		Assert.Equal([dir + "in", "x", "y z"], Launch(".\\in", "x", "y z"));
+		Assert.Equal([dir + resolved, "x", "y z"], Launch(first, "x", "y z"));
 	}
 
 	[Fact]
