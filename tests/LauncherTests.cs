@@ -83,7 +83,7 @@ public class LauncherTests : IDisposable
 	public void PassesArgumentsOnWithEmptySecondLine(string first, string resolved)
 	{
 		Ahp("# comment\n.\\prog\n# comment\n\n");
-		// A leading .\ takes the current folder; Mono's split of the built line drops the backslash after it.
+		// A leading .\ takes the current folder; Mono's split of the built line drops an unquoted backslash after it.
 		Assert.Equal([dir + resolved, "x", "y z"], Launch(first, "x", "y z"));
 	}
 
