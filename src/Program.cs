@@ -31,7 +31,7 @@ namespace myarghelper
 			// args.myarghelperversion
 			if (args.Length > 0 && args[0] == "/myarghelperversion")
 			{
-				string aname = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name.ToString();
+				string aname = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 				MessageBox.Show(myexebase + ".exe is a copy of\n\n" + aname + ".exe " + myarghelper_version);
 				Application.Exit();
 				Environment.Exit(0);
@@ -269,7 +269,7 @@ namespace myarghelper
 			{
 				string message = "\r\nahpfile:  {0}\r\n\r\n実行プログラム名:  {1}\r\n実プログラム引数:  {2}\r\n";
 
-				string aname = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name.ToString();
+				string aname = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 				MessageBox.Show(myexebase + ".exe is a copy of\n\n"
 					+ aname + ".exe " + myarghelper_version + "\n\n"
 					+ String.Format(message, ahpfile, exefilename, args2)
